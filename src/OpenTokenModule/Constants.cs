@@ -1,0 +1,7 @@
+namespace OpenTokenModule
+{
+    class Constants
+    {
+        public Constants() { }
+    }
+}
