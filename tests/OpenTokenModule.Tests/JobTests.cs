@@ -59,6 +59,7 @@ namespace OpenTokenModule.Tests
     public class ShippedConfigurationTests : ServerTests<ShippedServer>
     {
         private const string SSO_URL = "http://127.0.0.1:9031/idp/startSSO.ping?PartnerSpId=OpenTokenModule";
+
         public ShippedConfigurationTests(ShippedServer server) : base(server) { }
 
         [Fact]
