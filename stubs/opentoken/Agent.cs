@@ -60,11 +60,12 @@ namespace opentoken
             {
                 token[attribute.Key] = new List<string>(attribute.Value);
             }
-            token["not-before"] = new List<string> { now.ToString(TIME_FORMAT, CultureInfo.InvariantCulture) };
-            token["not-on-or-after"] = new List<string> { now.AddSeconds(configuration.TokenLifetime).ToString(TIME_FORMAT, CultureInfo.InvariantCulture) };
+            Func<int, List<string>> time = seconds => new List<string> { now.AddSeconds(seconds).ToString(TIME_FORMAT, CultureInfo.InvariantCulture) };
+            token["not-before"] = time(0);
+            token["not-on-or-after"] = time(configuration.TokenLifetime);
             if (!token.ContainsKey("renew-until"))
             {
-                token["renew-until"] = new List<string> { now.AddSeconds(configuration.TokenRenewUntil).ToString(TIME_FORMAT, CultureInfo.InvariantCulture) };
+                token["renew-until"] = time(configuration.TokenRenewUntil);
             }
 
             string payload = string.Join("\n", token.SelectMany(attribute => attribute.Value.Select(value => attribute.Key + "=" + value)));
