@@ -13,6 +13,7 @@ namespace OpenTokenModule
         private ModuleConfiguration moduleConfiguration;
         private opentoken.AgentConfiguration agentConfiguration;
         private EventLog log;
+        private WindowsImpersonationContext impersonationContext;
         protected const string TOKEN_REALM = "realm";
         protected const string RESUME_PARAMETER_NAME = "resume";
         protected const string OPENTOKEN_ATTRIBUTES = "opentoken-attributes";
@@ -45,6 +46,7 @@ namespace OpenTokenModule
             context.LogRequest += new EventHandler(this.OnLogRequest);
             context.BeginRequest += new System.EventHandler(OnBeginRequest);
             context.AuthenticateRequest += new System.EventHandler(OnAuthentication);
+            context.EndRequest += new System.EventHandler(OnEndRequest);
         }
 
         // Handle the BeginRequest event to manipulate the request before authentication.
@@ -75,8 +77,8 @@ namespace OpenTokenModule
                     string headerName = headerCollection.GetKey(i);
                     string headerValue = headerCollection.Get(i);
                     string htmlHeaderString = HEADER_DATA_FORMAT;
-                    htmlHeaderString = htmlHeaderString.Replace("%HEADER_NAME%", headerName);
-                    htmlHeaderString = htmlHeaderString.Replace("%HEADER_VALUE%", headerValue);
+                    htmlHeaderString = htmlHeaderString.Replace("%HEADER_NAME%", app.Server.HtmlEncode(headerName));
+                    htmlHeaderString = htmlHeaderString.Replace("%HEADER_VALUE%", app.Server.HtmlEncode(headerValue));
                     headerString += htmlHeaderString;
                 }
             }
@@ -148,7 +150,9 @@ namespace OpenTokenModule
                 }
             }
 
-            if (!string.IsNullOrEmpty(request.QueryString[RESUME_PARAMETER_NAME]))
+            // Follow resume only to a path on this site.
+            if (!string.IsNullOrEmpty(request.QueryString[RESUME_PARAMETER_NAME])
+                && System.Text.RegularExpressions.Regex.IsMatch(request.QueryString[RESUME_PARAMETER_NAME], @"^/(?![/\\])\P{Cc}*\z"))
             {
                 HttpHelper.writeLog(log, EventLogEntryType.Information, "resume parameter found, redirecting there.", moduleConfiguration.LogLevel);
                 HttpCookie cookie = new HttpCookie(agentConfiguration.TokenName, tokenValue);
@@ -251,8 +255,8 @@ namespace OpenTokenModule
                 HttpHelper.addHeader(request, moduleConfiguration.AuthenticationPrefix + headerName, headerValue);
 
                 string htmlHeaderString = HEADER_DATA_FORMAT;
-                htmlHeaderString = htmlHeaderString.Replace("%HEADER_NAME%", moduleConfiguration.AuthenticationPrefix + headerName);
-                htmlHeaderString = htmlHeaderString.Replace("%HEADER_VALUE%", headerValue);
+                htmlHeaderString = htmlHeaderString.Replace("%HEADER_NAME%", app.Server.HtmlEncode(moduleConfiguration.AuthenticationPrefix + headerName));
+                htmlHeaderString = htmlHeaderString.Replace("%HEADER_VALUE%", app.Server.HtmlEncode(headerValue));
 
                 pingheaderString += htmlHeaderString;
             }
@@ -337,7 +341,7 @@ namespace OpenTokenModule
                     // Assume the identity of the authenticated user.
                     try
                     {
-                        newId.Impersonate();
+                        impersonationContext = newId.Impersonate();
                         WindowsPrincipal newPrincipal = new WindowsPrincipal(newId);
                         HttpContext.Current.User = newPrincipal;
                         app.Context.User = newPrincipal;
@@ -350,6 +354,16 @@ namespace OpenTokenModule
                     }
 
                 }
+            }
+        }
+
+        // Undo the impersonation, so that the thread does not keep the user for later requests.
+        public void OnEndRequest(object source, EventArgs e)
+        {
+            if (impersonationContext != null)
+            {
+                impersonationContext.Undo();
+                impersonationContext = null;
             }
         }
 
@@ -389,7 +403,7 @@ namespace OpenTokenModule
                 {
                     logoutURL = logoutURL.Substring(0, logoutURL.Length - 1);
                 }
-                logoutURL += request.QueryString[RESUME_PARAMETER_NAME];
+                logoutURL += (request.QueryString[RESUME_PARAMETER_NAME].StartsWith("/") ? "" : "/") + request.QueryString[RESUME_PARAMETER_NAME];
 
                 HttpHelper.writeLog(log, EventLogEntryType.Information, "Redirecting after logout to: " + logoutURL, moduleConfiguration.LogLevel);
                 app.CompleteRequest();

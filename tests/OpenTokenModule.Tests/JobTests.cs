@@ -135,12 +135,13 @@ namespace OpenTokenModule.Tests
         [Fact]
         public void Job10ProtectedStartPageShowsRequestAndAttributeHeaders()
         {
-            HttpResponseMessage response = server.Get("/startpage?opentoken=" + server.Token("", "subject=joe"), "X-Probe: 1");
+            HttpResponseMessage response = server.Get("/startpage?opentoken=" + server.Token("", "subject=joe", "name=<i>Joe</i>"), "X-Probe: 1 < 2");
             string body = Server.Body(response);
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
             Assert.Contains("<h1>IIS Integration Kit 3.1.0</h1>", body);
-            Assert.Contains("<td class=\"headerName\">X-Probe</td><td class=\"headerValue\">1</td>", body);
+            Assert.Contains("<td class=\"headerName\">X-Probe</td><td class=\"headerValue\">1 &lt; 2</td>", body);
             Assert.Contains("<td class=\"headerName\">OTK-subject</td><td class=\"headerValue\">joe</td>", body);
+            Assert.Contains("<td class=\"headerName\">OTK-name</td><td class=\"headerValue\">&lt;i&gt;Joe&lt;/i&gt;</td>", body);
         }
 
         [Fact]
@@ -150,6 +151,7 @@ namespace OpenTokenModule.Tests
             HttpResponseMessage response = server.Get("/logout?resume=/idp/SLO.ping", "Cookie: opentoken=" + server.Token("", "subject=joe"));
             Assert.Equal("http://127.0.0.1:9031/idp/SLO.ping", response.Headers.Location.OriginalString);
             Assert.True(Cookies.Expires(Server.SetCookie(response)) < DateTime.UtcNow);
+            Assert.Equal("http://127.0.0.1:9031/idp/SLO.ping", server.Get("/logout?resume=idp/SLO.ping").Headers.Location.OriginalString);
         }
 
         [Fact]
@@ -263,6 +265,7 @@ namespace OpenTokenModule.Tests
             Assert.Equal(token, Cookies.Value(cookie));
             Assert.Contains("path=/app", cookie);
             Assert.InRange(Cookies.Expires(cookie), DateTime.UtcNow.AddMinutes(9), DateTime.UtcNow.AddMinutes(11));
+            Assert.Equal(HttpStatusCode.OK, server.Get("/index.html?opentoken=" + token + "&resume=http://example.com/").StatusCode);
         }
 
         [Fact]
@@ -297,15 +300,16 @@ namespace OpenTokenModule.Tests
             Process.Start("useradd", "-M -N --badname joe@EXAMPLE.COM").WaitForExit();
             try
             {
-                using (Server server = new Server(18085, "ProtectedResourceList=/.*\nAuthenticationPrefix=OTK-\nEnableIWA=YES\nErrorUrl=http://127.0.0.1:9031/error\nLogLevel=0\n"))
+                using (Server server = new Server(18085, "ProtectedResourceList=/.*\nExcludeList=^/app/echo\\.aspx$\nAuthenticationPrefix=OTK-\nEnableIWA=YES\nErrorUrl=http://127.0.0.1:9031/error\nLogLevel=0\n"))
                 {
                     Assert.Equal("http://127.0.0.1:9031/error?errorMessage=" + HttpUtility.UrlEncode(
                         "Either OpenToken 'subject' must be in UPN (User Principal Name) or  attribute 'realm' must be added to adapter contract containing FQDN."),
                         server.Get("/index.html?opentoken=" + server.Token("", "subject=joe")).Headers.Location.OriginalString);
 
-                    Assert.Equal(HttpStatusCode.OK, server.Get("/index.html?opentoken=" + server.Token("", "subject=joe", "realm=EXAMPLE.COM")).StatusCode);
-                    Process id = Process.Start(new ProcessStartInfo("id", "-u joe@EXAMPLE.COM") { UseShellExecute = false, RedirectStandardOutput = true });
-                    Assert.Matches("Uid:\\s+\\d+\\s+" + id.StandardOutput.ReadToEnd().Trim() + "\\s", File.ReadAllText("/proc/" + server.HostPid() + "/status"));
+                    server.Get("/app/echo.aspx"); // compiled first as root: the impersonated user cannot write Mono's build folder
+                    Assert.Contains("identity: joe@EXAMPLE.COM\n", Server.Body(server.Get("/app/echo.aspx?opentoken=" + server.Token("", "subject=joe", "realm=EXAMPLE.COM"))));
+                    // The impersonation ends with the request.
+                    Assert.Matches("Uid:\\s+\\d+\\s+0\\s", File.ReadAllText("/proc/" + server.HostPid() + "/status"));
                 }
             }
             finally

@@ -38,7 +38,8 @@ namespace OpenTokenModule.Tests
             }
             Directory.CreateDirectory(Path.Combine(InstallDir, "site", "app"));
             File.WriteAllText(Path.Combine(InstallDir, "site", "app", "echo.aspx"),
-                "<%@ Page Language=\"C#\" %><% foreach (string name in Request.Headers) Response.Write(name + \": \" + Request.Headers[name] + \"\\n\"); %>");
+                "<%@ Page Language=\"C#\" %><% Response.Write(\"identity: \" + System.Security.Principal.WindowsIdentity.GetCurrent().Name + \"\\n\");\n"
+                + "foreach (string name in Request.Headers) Response.Write(name + \": \" + Request.Headers[name] + \"\\n\"); %>");
 
             ProcessStartInfo info = new ProcessStartInfo("bash", Path.Combine(Root, "start.sh")) { UseShellExecute = false };
             info.EnvironmentVariables["PORT"] = port.ToString();
