@@ -204,21 +204,21 @@ namespace OpenTokenModule
         }
 
         // Event log.
-        public static void writeLog(EventLog log, EventLogEntryType evetntLogEntryType, String errorMessage, int logLevel)
+        public static void writeLog(EventLog log, EventLogEntryType eventLogEntryType, String errorMessage, int logLevel)
         {
             bool requirementOK = true;
-            if (evetntLogEntryType == EventLogEntryType.Information && logLevel < 2)
+            if (eventLogEntryType == EventLogEntryType.Information && logLevel < 2)
             {
                 requirementOK = false;
             }
-            else if (evetntLogEntryType == EventLogEntryType.Error && logLevel < 1)
+            else if (eventLogEntryType == EventLogEntryType.Error && logLevel < 1)
             {
                 requirementOK = false;
             }
 
             if (requirementOK)
             {
-                log.WriteEntry(errorMessage, evetntLogEntryType, 1);
+                log.WriteEntry(errorMessage, eventLogEntryType, 1);
             }
         }
 
