@@ -274,19 +274,19 @@ namespace OpenTokenModule
                     newTokenValue = agent.WriteToken(attributes);
                 }
             }
-            HttpCookie cookie2 = new HttpCookie(agentConfiguration.TokenName, newTokenValue);
-            cookie2.Domain = moduleConfiguration.CookieDomain;
-            cookie2.Path = moduleConfiguration.CookiePath;
-            cookie2.Secure = moduleConfiguration.SecureCookie;
+            HttpCookie tokenCookie = new HttpCookie(agentConfiguration.TokenName, newTokenValue);
+            tokenCookie.Domain = moduleConfiguration.CookieDomain;
+            tokenCookie.Path = moduleConfiguration.CookiePath;
+            tokenCookie.Secure = moduleConfiguration.SecureCookie;
             if (!moduleConfiguration.SessionCookie)
             {
                 DateTime now = DateTime.UtcNow;
                 DateTime localNow = now.ToLocalTime();
                 DateTime cookieExpireDate = localNow.Add(TimeSpan.FromMinutes(moduleConfiguration.CookieAge));
-                cookie2.Expires = cookieExpireDate;
+                tokenCookie.Expires = cookieExpireDate;
             }
 
-            response.SetCookie(cookie2);
+            response.SetCookie(tokenCookie);
 
             if (!string.IsNullOrEmpty(moduleConfiguration.StartPageUrl)
                 && System.Text.RegularExpressions.Regex.IsMatch(requestedResource, moduleConfiguration.StartPageUrl)) 
