@@ -55,7 +55,7 @@ namespace OpenTokenModule.Tests
         }
     }
 
-    // Jobs with the shipped conf/ as it is.
+    // Requests with the shipped conf/ as it is.
     public class ShippedConfigurationTests : ServerTests<ShippedServer>
     {
         private const string SSO_URL = "http://127.0.0.1:9031/idp/startSSO.ping?PartnerSpId=OpenTokenModule";
@@ -63,14 +63,14 @@ namespace OpenTokenModule.Tests
         public ShippedConfigurationTests(ShippedServer server) : base(server) { }
 
         [Fact]
-        public void Job1LoadReadsPfisapiConfAndAgentConfig()
+        public void LoadReadsPfisapiConfAndAgentConfig()
         {
             Assert.StartsWith(SSO_URL + "&", server.Get("/index.html").Headers.Location.OriginalString);
             Assert.Equal(HttpStatusCode.OK, server.Get("/index.html", "Cookie: opentoken=" + server.Token("", "subject=joe")).StatusCode);
         }
 
         [Fact]
-        public void Job2ExcludeListPassesThrough()
+        public void ExcludeListPassesThrough()
         {
             HttpResponseMessage response = server.Get("/public/index.html");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -78,7 +78,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job4SignInRedirectCarriesTargetResource()
+        public void SignInRedirectCarriesTargetResource()
         {
             HttpResponseMessage response = server.Get("/index.html?a=1&b=2");
             Assert.Equal(HttpStatusCode.Found, response.StatusCode);
@@ -86,7 +86,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job6AttributesBecomeHeadersFromQueryFormAndCookie()
+        public void AttributesBecomeHeadersFromQueryFormAndCookie()
         {
             string token = server.Token("", "subject=joe", "group=a", "group=b");
             string body = Server.Body(server.Get("/app/echo.aspx?opentoken=" + token, "OTK-subject: forged"));
@@ -103,7 +103,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job7TokenNearItsEndIsRefreshed()
+        public void TokenNearItsEndIsRefreshed()
         {
             string token = server.Token("token-lifetime=60", "subject=joe");
             string refreshed = Cookies.Value(Server.SetCookie(server.Get("/index.html", "Cookie: opentoken=" + token)));
@@ -112,7 +112,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job8BadTokenDeletesCookieAndShowsAgentMessage()
+        public void BadTokenDeletesCookieAndShowsAgentMessage()
         {
             foreach (string token in new[] { server.Token("password=another", "subject=joe"), "not-a-token" })
             {
@@ -124,7 +124,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job9ExpiredTokenDeletesCookieAndRedirectsToSignIn()
+        public void ExpiredTokenDeletesCookieAndRedirectsToSignIn()
         {
             HttpResponseMessage response = server.Get("/index.html", "Cookie: opentoken=" + server.Token("token-lifetime=0", "subject=joe"));
             Assert.StartsWith(SSO_URL + "&TargetResource=", response.Headers.Location.OriginalString);
@@ -133,7 +133,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job10ProtectedStartPageShowsRequestAndAttributeHeaders()
+        public void ProtectedStartPageShowsRequestAndAttributeHeaders()
         {
             HttpResponseMessage response = server.Get("/startpage?opentoken=" + server.Token("", "subject=joe", "name=<i>Joe</i>"), "X-Probe: 1 < 2");
             string body = Server.Body(response);
@@ -145,7 +145,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job11LogoutRedirectsToSloOrResumeAtPingFed()
+        public void LogoutRedirectsToSloOrResumeAtPingFed()
         {
             Assert.Equal("http://127.0.0.1:9031/idp/startSLO.ping", server.Get("/logout").Headers.Location.OriginalString);
             HttpResponseMessage response = server.Get("/logout?resume=/idp/SLO.ping", "Cookie: opentoken=" + server.Token("", "subject=joe"));
@@ -155,7 +155,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job13LogLevel2WritesInformation()
+        public void LogLevel2WritesInformation()
         {
             server.Get("/index.html", "Cookie: opentoken=" + server.Token("", "subject=joe"));
             string log = server.EventLog();
@@ -178,7 +178,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job2UnprotectedPathPassesThroughAndMatchIgnoresCase()
+        public void UnprotectedPathPassesThroughAndMatchIgnoresCase()
         {
             HttpResponseMessage response = server.Get("/index.html");
             Assert.Equal(HttpStatusCode.OK, response.StatusCode);
@@ -187,13 +187,13 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job4WithoutSsoUrlShowsErrorPage()
+        public void WithoutSsoUrlShowsErrorPage()
         {
             AssertErrorPage(server.Get("/app/index.html"), "SSOUrl not defined in configuration.");
         }
 
         [Fact]
-        public void Job6EmptyPrefixNeedsAttributeListAndDropsForgedHeaders()
+        public void EmptyPrefixNeedsAttributeListAndDropsForgedHeaders()
         {
             string token = server.Token("", "subject=joe", "mail=joe@example.com", "pf_attribute_list=mail");
             string body = Server.Body(server.Get("/app/echo.aspx?opentoken=" + token, "mail: forged@example.com"));
@@ -204,7 +204,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job9ExpiredTokenWithoutSsoUrlShowsExpiryMessage()
+        public void ExpiredTokenWithoutSsoUrlShowsExpiryMessage()
         {
             HttpResponseMessage response = server.Get("/app/index.html", "Cookie: opentoken=" + server.Token("token-lifetime=0", "subject=joe"));
             AssertErrorPage(response, "Token has expired.");
@@ -212,7 +212,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job10UnprotectedStartPageShowsRequestHeadersOnly()
+        public void UnprotectedStartPageShowsRequestHeadersOnly()
         {
             string body = Server.Body(server.Get("/startpage", "X-Probe: 1"));
             Assert.Contains("<td class=\"headerName\">X-Probe</td><td class=\"headerValue\">1</td>", body);
@@ -220,14 +220,14 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job11LogoutWithoutUrlsShowsErrorPage()
+        public void LogoutWithoutUrlsShowsErrorPage()
         {
             AssertErrorPage(server.Get("/app/logout"), "'SLOUrl' is not defined in configuration.");
             AssertErrorPage(server.Get("/app/logout?resume=/idp/SLO.ping"), "'PingFedBaseUrl' is not defined in configuration.");
         }
 
         [Fact]
-        public void Job13LogLevel1WritesErrorsOnly()
+        public void LogLevel1WritesErrorsOnly()
         {
             server.Get("/app/index.html");
             string log = server.EventLog();
@@ -242,21 +242,21 @@ namespace OpenTokenModule.Tests
         public RedirectConfigurationTests(RedirectServer server) : base(server) { }
 
         [Fact]
-        public void Job3ErrorRedirectsToErrorUrl()
+        public void ErrorRedirectsToErrorUrl()
         {
             string location = server.Get("/index.html", "Cookie: opentoken=not-a-token").Headers.Location.OriginalString;
             Assert.StartsWith("http://127.0.0.1:9031/error?source=sso&errorMessage=Token+could+not+be+decoded", location);
         }
 
         [Fact]
-        public void Job4ApplicationSettingsReplaceRequestParts()
+        public void ApplicationSettingsReplaceRequestParts()
         {
             Assert.Equal("http://127.0.0.1:9031/idp/startSSO.ping?TargetResource=" + HttpUtility.UrlEncode("https://sp.example.com:8443/index.html"),
                 server.Get("/index.html").Headers.Location.OriginalString);
         }
 
         [Fact]
-        public void Job5ResumeSetsCookieAndRedirects()
+        public void ResumeSetsCookieAndRedirects()
         {
             string token = server.Token("", "subject=joe");
             HttpResponseMessage response = server.Get("/index.html?opentoken=" + token + "&resume=/some/path");
@@ -269,7 +269,7 @@ namespace OpenTokenModule.Tests
         }
 
         [Fact]
-        public void Job7UpdateWindowMinusOneKeepsToken()
+        public void UpdateWindowMinusOneKeepsToken()
         {
             string token = server.Token("token-lifetime=60", "subject=joe");
             Assert.Equal(token, Cookies.Value(Server.SetCookie(server.Get("/index.html", "Cookie: opentoken=" + token))));
@@ -281,7 +281,7 @@ namespace OpenTokenModule.Tests
         public UnconfiguredServerTests(UnconfiguredServer server) : base(server) { }
 
         [Fact]
-        public void Job3WithoutProtectedResourceListEveryRequestGetsErrorPageAndLogLevel0LogsNothing()
+        public void WithoutProtectedResourceListEveryRequestGetsErrorPageAndLogLevel0LogsNothing()
         {
             HttpResponseMessage response = server.Get("/public/index.html");
             Assert.Equal(HttpStatusCode.InternalServerError, response.StatusCode);
@@ -291,11 +291,11 @@ namespace OpenTokenModule.Tests
         }
     }
 
-    // Mono's impersonation changes the whole host process, so this job has its own server.
+    // Mono's impersonation changes the whole host process, so this test has its own server.
     public class WindowsSignInTests
     {
         [Fact]
-        public void Job12ImpersonatesSubjectAtRealm()
+        public void ImpersonatesSubjectAtRealm()
         {
             Process.Start("useradd", "-M -N --badname joe@EXAMPLE.COM").WaitForExit();
             try
